@@ -212,6 +212,7 @@ namespace Galtarix.Server.Extraction
             var sal = new Mailroom.Licensing.SalLicenseProvider();
             string err;
             _licenseData = sal.GetLicenseData(out err) as Mailroom.Licensing.LicenseData50;
+            ErrorMessage = err;
             return _licenseData != null;
         }
 
