@@ -313,8 +313,8 @@ namespace Galtarix.Server.Scheduler.LoadBalancer
 				{
 					//if the session history is empty, simply let the partition run for a while
 					TimeSpan diffToLastUsage = partition.GetLastUsed();
-					// Minutes is the minute component of the TimeSpan, not TotalMinutes.
-					if (diffToLastUsage.Minutes < 1)
+					// The whole idle time counts, not only its minute component.
+					if (diffToLastUsage.TotalMinutes < 1)
 					{
 						info.KeepTargetConfiguration = true;
 					}
@@ -389,13 +389,14 @@ namespace Galtarix.Server.Scheduler.LoadBalancer
 		    PartitionConfigurationInfo old = list[0];
 
 			// This accumulates how long the current count differed from the target, in
-			// process-seconds, as a hysteresis measure. Every step weights the gap of the first
-			// entry, because old is never advanced.
+			// process-seconds, as a hysteresis measure. Each step weights the gap of the entry
+			// that starts it by the time to the next entry.
 			for (int i = 1; i < list.Count; i++)
 			{
                 PartitionConfigurationInfo temp = list[i];
 				double diffSeconds = (temp.Time - old.Time).TotalSeconds;
 				diffArea += (Math.Abs(old.CurrentEpCount - old.TargetEpCount) * diffSeconds);
+				old = temp;
 			}
 
 			int finalEpCount = immediateSwitchRequired ? targetEpCount : CalculateFinalEpCount(diffArea, currentEpCount, targetEpCount);
