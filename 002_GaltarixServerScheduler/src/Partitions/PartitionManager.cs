@@ -157,6 +157,7 @@ namespace Galtarix.Server.Scheduler.Partitions
                 Partition partition = GetPartitionOfSession(sessionId);
                 // Tasks still queued belong to nobody once the session is gone.
                 partition.TaskQueue.CancelSession(sessionId);
+                _batchSessionManager.GetSessionById(sessionId).BatchSessionProxyExited -= OnSessionProcessExited;
                 _batchSessionManager.CloseSession(sessionId);
                 partition.RemoveSession(sessionId);
                 _sessionPartitions.Remove(sessionId);
