@@ -135,6 +135,21 @@ namespace Galtarix.Tests
         }
 
         [Fact]
+        public void HighPriorityAndReleasingTasksGoFirstAndCancellingKeepsTheOrder()
+        {
+            var queue = new TaskQueue();
+            queue.Add(new InternalSchedulerTask(Task(), 1, 1, false, false));
+            queue.Add(new InternalSchedulerTask(Task(), 2, 2, false, false));
+            queue.Add(new InternalSchedulerTask(Task(), 3, 1, false, false));
+            queue.Add(new InternalSchedulerTask(Task(eTask.ReleasingTrigger), 4, 1, false, false));
+            queue.Add(new InternalSchedulerTask(Task(), 5, 2, true, false));
+            Assert.Equal(new[] { 4, 1, 3 }, queue.CancelSession(1).Select(task => task.TaskID));
+            Assert.Equal(5, queue.Get().TaskID);
+            Assert.Equal(2, queue.Get().TaskID);
+            Assert.Equal(0, queue.GetCurrentNumberOfDocuments());
+        }
+
+        [Fact]
         public void TheLoadBalancerSharesTheCpusOutBySessionsAndClosesUnusedPartitions()
         {
             Start("LoadBalancerWakeUpTimeSpan", "00:00:01", "MaxUsedCores", 4);
