@@ -46,6 +46,24 @@ namespace Galtarix.Tests
         }
 
         [Fact]
+        public void ConfigurationsWithoutCountersCompareAsHavingNone()
+        {
+            var none = new CpuResourceConfiguration(new List<int> { 0 }) { RecognitionProcessCounters = null };
+            Assert.True(none == CpuResourceConfiguration.Empty);
+            Assert.False(none == new CpuResourceConfiguration(new List<int> { 0 }));
+        }
+
+        [Fact]
+        public void AFailedPassDoesNotBlockTheNextOne()
+        {
+            var loadBalancer = new LoadBalancer();
+            Assert.ThrowsAny<Exception>(() => loadBalancer.CalculateTargetConfiguration());
+            var next = new System.Threading.Thread(() => Record.Exception(() => loadBalancer.CalculateTargetConfiguration())) { IsBackground = true };
+            next.Start();
+            Assert.True(next.Join(5000));
+        }
+
+        [Fact]
         public void TheHysteresisWeightsEachGapByItsOwnTime()
         {
             Partition partition = NewPartition();

@@ -134,6 +134,54 @@ namespace Galtarix.Tests
             Assert.Null(_scheduler.WaitForTaskCompletion(session));
         }
 
+        /// <summary>An extraction process that does each task, returning a copy as the pipe does.</summary>
+        private class DoingExtractionProcess : IExtractionProcess
+        {
+            public bool Quit;
+            public void InitializeProcess(ExtractionProcessInfo info) { }
+            public void SetNumberOfOCRProcesses(int count) { }
+            public SchedulerTask ProcessTask(SchedulerTask task, bool emptyActivationCodes) { return new SchedulerTask(task) { TaskState = eTask.eTaskDone, PageCount = 3 }; }
+            public void QuitProcess() { Quit = true; }
+        }
+
+        [Fact]
+        public void AProxyCountsTheDoneTasksAndRestartsItsProcessAfterTheLimit()
+        {
+            Settings("ExtractionProcessRestartCounter", 2);
+            ExtractionProcessProxy.ExtractionProcessPath = MissingProgram;
+            var sessions = new BatchSessionManager();
+            int session = sessions.CreateSession(ClientProcessId);
+            var partition = new Partition(0, "P", sessions, new ResourceManager());
+            var process = new DoingExtractionProcess();
+            var proxy = new ExtractionProcessProxy { Partition = partition };
+            SetField(proxy, "_process", Process.Start("sleep", "60"));
+            SetField(proxy, "_extractionProcess", process);
+            proxy.Run(partition.TaskQueue, sessions);
+            try
+            {
+                for (int i = 1; i <= 2; i++)
+                {
+                    var task = new InternalSchedulerTask(Task(), i, session, false, false);
+                    sessions.AddTask(task);
+                    partition.TaskQueue.Add(task);
+                    Assert.Equal(3, sessions.WaitForTaskCompleted(session).PageCount);
+                    if (i == 1)
+                    {
+                        proxy.ResetTimerAndValues(out int documents, out int _, out int pages, out double _, out int _, out bool _);
+                        Assert.Equal(new[] { 1, 3 }, new[] { documents, pages });
+                    }
+                }
+                // The second task reaches the limit: the process is told to quit, and as no new one
+                // starts here, the proxy leaves its partition.
+                Assert.True(Field<System.Threading.Thread>(proxy, "_proxyThread").Join(10000));
+                Assert.True(process.Quit);
+            }
+            finally
+            {
+                Call(partition, "Close");
+            }
+        }
+
         [Fact]
         public void HighPriorityAndReleasingTasksGoFirstAndCancellingKeepsTheOrder()
         {
@@ -193,6 +241,10 @@ namespace Galtarix.Tests
             Assert.Equal(3, manager.GetTargetBatchCount());
             Assert.ThrowsAny<Exception>(() => manager.SetTargetBatchCount(0));
             Assert.Equal(2, manager.GetTargetBatchCount());
+            // A proxy left without a process by a failed start stops cleanly.
+            var proxy = new BatchProcessingProxy(manager);
+            Assert.ThrowsAny<Exception>(() => proxy.Start());
+            proxy.Stop();
         }
     }
 }

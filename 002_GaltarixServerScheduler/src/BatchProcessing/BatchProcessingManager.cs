@@ -67,28 +67,38 @@ namespace Galtarix.Server.Scheduler.BatchProcessing
     /// <param name="newValue">The (desired) number of concurrently running batch processing proxies.</param>
     public void SetTargetBatchCount(int newValue)
     {
-      // Clamped to [_minBatches, _maxBatches]. Example: with Min=1 and Max=4, a request of 10
-      // becomes 4 and a request of 0 becomes 1.
-      _targetBatchCount = newValue;
-
-      LimitTargetBatchCount();
-
-      if (_targetBatchCount != newValue)
+      // The mutex keeps proxies and StopAllBatchProcessingProxies from seeing the target before it
+      // is clamped, or from running between the clamp and the start of new proxies.
+      _mutex.WaitOne();
+      try
       {
-        _logger.LogBatchProcessingManager(LogLevel.Trace, string.Format("TargetBPPCount out of limits: {0} -> {1}, Min={2}, Max={3}", newValue, _targetBatchCount, _minBatches, _maxBatches));
+        // Clamped to [_minBatches, _maxBatches]. Example: with Min=1 and Max=4, a request of 10
+        // becomes 4 and a request of 0 becomes 1.
+        _targetBatchCount = newValue;
+
+        LimitTargetBatchCount();
+
+        if (_targetBatchCount != newValue)
+        {
+          _logger.LogBatchProcessingManager(LogLevel.Trace, string.Format("TargetBPPCount out of limits: {0} -> {1}, Min={2}, Max={3}", newValue, _targetBatchCount, _minBatches, _maxBatches));
+        }
+
+        int newBatchesCount = _targetBatchCount - _activeProxyPool.Count;
+        // Only growth takes effect here. Shrinking happens later, when each proxy finishes a batch
+        // and MustStopProxy sees more active proxies than the target.
+        if (newBatchesCount > 0)
+        {
+          _logger.LogBatchProcessingManager(LogLevel.Trace, string.Format("SetTargetBatchCount: Start {0} additional batch processing processes.", newBatchesCount));
+          CreateBatchProcessingProxies(newBatchesCount);
+        }
+        else if (newBatchesCount < 0)
+        {
+          _logger.LogBatchProcessingManager(LogLevel.Trace, string.Format("SetTargetBatchCount: Stop {0} batch processing processes.", -newBatchesCount));
+        }
       }
-
-      int newBatchesCount = _targetBatchCount - _activeProxyPool.Count;
-      // Only growth takes effect here. Shrinking happens later, when each proxy finishes a batch
-      // and MustStopProxy sees more active proxies than the target.
-      if (newBatchesCount > 0)
+      finally
       {
-        _logger.LogBatchProcessingManager(LogLevel.Trace, string.Format("SetTargetBatchCount: Start {0} additional batch processing processes.", newBatchesCount));
-        CreateBatchProcessingProxies(newBatchesCount);
-      }
-      else if (newBatchesCount < 0)
-      {
-        _logger.LogBatchProcessingManager(LogLevel.Trace, string.Format("SetTargetBatchCount: Stop {0} batch processing processes.", -newBatchesCount));
+        _mutex.ReleaseMutex();
       }
     }
 

@@ -116,6 +116,8 @@ namespace Galtarix.Server.Scheduler.BatchProcessing
 
         using (EventWaitHandle ewh = CreateBatchProcessingProcessEventHandle(mutexName))
         {
+          // On a restart the previous, stopped child's handle is released before it is replaced.
+          _process?.Dispose();
           _process = CreateProcess(
             BatchProcessingProcessPath,
             pipeName, mutexName);
@@ -257,8 +259,9 @@ namespace Galtarix.Server.Scheduler.BatchProcessing
       }
       finally
       {
-        // Runs even if QuitProcess failed, so the child process never outlives Stop.
-        if (!_process.HasExited)
+        // Runs even if QuitProcess failed, so the child process never outlives Stop. A failed start
+        // or restart leaves no process to kill.
+        if (_process != null && !_process.HasExited)
         {
           _process.Kill();
         }
@@ -446,9 +449,9 @@ namespace Galtarix.Server.Scheduler.BatchProcessing
 
       if (!selfInitiatedExit)
       {
-        // Forces removal when the child has exited; otherwise the proxy is removed only if the
-        // pool is above the target.
-        _batchProcessingManager.MustStopProxy(_id, _process.HasExited);
+        // Forces removal when the child has exited or a restart left none; otherwise the proxy is
+        // removed only if the pool is above the target.
+        _batchProcessingManager.MustStopProxy(_id, _process == null || _process.HasExited);
       }
       _logger.LogBatchProcessingProxy(LogLevel.Trace, _id, "End BatchLoop");
     }

@@ -141,72 +141,78 @@ namespace Galtarix.Server.Scheduler.LoadBalancer
 			//Extraction Process'es idle for TIME_BEFORE_TERMINATING_E_PS minutes are considered for termination
 			var minTimeBeforeTerminatingEP = new TimeSpan(0, TIME_BEFORE_TERMINATING_E_PS, 0);
 
-			// Serialises whole calculation passes. The mutex is released only on the normal path,
-			// so an exception leaves it held.
+			// Serialises whole calculation passes. The mutex is released in finally, so an exception
+			// does not leave it held.
 			_calculateMutex.WaitOne();
-			if (!_stopLoadBalancer)
+			try
 			{
-				bool havePendingSessions = false;
-                List<CpuResourceConfiguration> cpuResources = _partitionManager.GetPartitionResourceConfiguration(minTimeBeforeTerminatingEP);
-
-				int currentBatchCount = _batchProcessingManager.GetCurrentBatchCount();
-				int targetBatchCount = _batchProcessingManager.GetTargetBatchCount();
-                int currentSessionCount = cpuResources.Sum(t => t.SessionCount);
-
-				// Pending sessions count toward the CPU share only when fewer sessions exist than
-				// the batch target.
-				if (currentSessionCount < targetBatchCount)
+				if (!_stopLoadBalancer)
 				{
-					havePendingSessions = true;
-				}
+					bool havePendingSessions = false;
+	                List<CpuResourceConfiguration> cpuResources = _partitionManager.GetPartitionResourceConfiguration(minTimeBeforeTerminatingEP);
 
-				_usableCpuResources = MaxCpuResources;
+					int currentBatchCount = _batchProcessingManager.GetCurrentBatchCount();
+					int targetBatchCount = _batchProcessingManager.GetTargetBatchCount();
+	                int currentSessionCount = cpuResources.Sum(t => t.SessionCount);
 
-				if (_maxMemoryUsageInMb > 0)
-				{
-					// The 1024L factors force long arithmetic so large MB limits do not overflow
-					// int.
-					long maxMemoryUsageInByte = _maxMemoryUsageInMb * 1024L * 1024L;
-					long memoryInByte = MemoryInUse;
-					if (memoryInByte > maxMemoryUsageInByte)
+					// Pending sessions count toward the CPU share only when fewer sessions exist than
+					// the batch target.
+					if (currentSessionCount < targetBatchCount)
 					{
-						// Scales cores by the ratio of the limit to actual use. Example: 8 cores
-						// with 6 GB used against a 3 GB limit gives 4, and never fewer than 1.
-						double percentage = maxMemoryUsageInByte / (double)memoryInByte;
-						_usableCpuResources = (int)(MaxCpuResources * percentage);
-						_usableCpuResources = Math.Max(1, _usableCpuResources);
+						havePendingSessions = true;
 					}
-				}
 
-				_logger.LogLoadBalancer(LogLevel.Debug, "Start CalculateTargetConfiguration");
-                AnalyzeCpuResources(cpuResources, havePendingSessions);
-                SetTargetConfiguration(cpuResources);
+					_usableCpuResources = MaxCpuResources;
 
-				if (_autoStartBatchProcessingProcesses)
-				{
-					int newBppCount = AnalyzePartitionUtilization(cpuResources, currentBatchCount, targetBatchCount, currentSessionCount);
-
-					if (newBppCount != targetBatchCount)
+					if (_maxMemoryUsageInMb > 0)
 					{
-						_logger.LogLoadBalancer(LogLevel.Fyi, string.Format("TargetBPPCount changed from {0} -> {1}", targetBatchCount.ToString(CultureInfo.InvariantCulture), newBppCount.ToString(CultureInfo.InvariantCulture)));
+						// The 1024L factors force long arithmetic so large MB limits do not overflow
+						// int.
+						long maxMemoryUsageInByte = _maxMemoryUsageInMb * 1024L * 1024L;
+						long memoryInByte = MemoryInUse;
+						if (memoryInByte > maxMemoryUsageInByte)
+						{
+							// Scales cores by the ratio of the limit to actual use. Example: 8 cores
+							// with 6 GB used against a 3 GB limit gives 4, and never fewer than 1.
+							double percentage = maxMemoryUsageInByte / (double)memoryInByte;
+							_usableCpuResources = (int)(MaxCpuResources * percentage);
+							_usableCpuResources = Math.Max(1, _usableCpuResources);
+						}
 					}
-					_batchProcessingManager.SetTargetBatchCount(newBppCount);
-				}
 
-				CloseIdlePartitions();
-				int numberOfRecognitionProcesses = _partitionManager.GetPartitionsRecognitionCount();
+					_logger.LogLoadBalancer(LogLevel.Debug, "Start CalculateTargetConfiguration");
+	                AnalyzeCpuResources(cpuResources, havePendingSessions);
+	                SetTargetConfiguration(cpuResources);
 
-				try
-				{
-					SchedulerHelperClass.NumberOfRecognitionProcesses.RawValue = numberOfRecognitionProcesses;
+					if (_autoStartBatchProcessingProcesses)
+					{
+						int newBppCount = AnalyzePartitionUtilization(cpuResources, currentBatchCount, targetBatchCount, currentSessionCount);
+
+						if (newBppCount != targetBatchCount)
+						{
+							_logger.LogLoadBalancer(LogLevel.Fyi, string.Format("TargetBPPCount changed from {0} -> {1}", targetBatchCount.ToString(CultureInfo.InvariantCulture), newBppCount.ToString(CultureInfo.InvariantCulture)));
+						}
+						_batchProcessingManager.SetTargetBatchCount(newBppCount);
+					}
+
+					CloseIdlePartitions();
+					int numberOfRecognitionProcesses = _partitionManager.GetPartitionsRecognitionCount();
+
+					try
+					{
+						SchedulerHelperClass.NumberOfRecognitionProcesses.RawValue = numberOfRecognitionProcesses;
+					}
+					catch
+					{
+						// ignored
+					}
+					_logger.LogLoadBalancer(LogLevel.Debug, "Stop CalculateTargetConfiguration");
 				}
-				catch
-				{
-					// ignored
-				}
-				_logger.LogLoadBalancer(LogLevel.Debug, "Stop CalculateTargetConfiguration");
 			}
-			_calculateMutex.ReleaseMutex();
+			finally
+			{
+				_calculateMutex.ReleaseMutex();
+			}
 		}
 
 		private int AnalyzePartitionUtilization(IEnumerable<CpuResourceConfiguration> vCpuResourceConfig, int currentBppCount, int targetBppCount, int currentSessionCount)
@@ -467,9 +473,9 @@ namespace Galtarix.Server.Scheduler.LoadBalancer
 				pageGroupsCount += ds;
 			}
 
-			// Integer division truncates before the percentage scaling and the ceiling.
-			int averagePageGroups = pageGroupsCount / docCount;
-			averagePageGroups = Convert.ToInt32(Math.Ceiling(averagePageGroups * partition.ProcessedPageAverageInPercent));
+			// The average keeps its fraction until the percentage scaling and the ceiling.
+			double pageGroupsAverage = pageGroupsCount / (double)docCount;
+			int averagePageGroups = Convert.ToInt32(Math.Ceiling(pageGroupsAverage * partition.ProcessedPageAverageInPercent));
 
 			// Average page groups times documents per CPU. Example: 10 docs averaging 3 groups on
 			// 4 CPUs gives 7.5. Above 10 with more than two sessions it counts as overload, below

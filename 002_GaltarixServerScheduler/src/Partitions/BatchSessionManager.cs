@@ -30,6 +30,7 @@ namespace Galtarix.Server.Scheduler.Partitions
         private readonly Queue<InternalSchedulerTask> _taskDoneQueue;
         private readonly SchedulerLogger _logger;
         private readonly int _sessionId;
+        private readonly Process _sessionProcess;
 
         public BatchSession(int processId, int sessionId)
         {
@@ -48,11 +49,11 @@ namespace Galtarix.Server.Scheduler.Partitions
 
             try
             {
-                var sessionProcess = Process.GetProcessById(processId);
-                sessionProcess.EnableRaisingEvents = true;
+                _sessionProcess = Process.GetProcessById(processId);
+                _sessionProcess.EnableRaisingEvents = true;
                 // When the client process exits, BatchSessionProxyExited passes on this session's
-                // Id.
-                sessionProcess.Exited += SessionProcessExited;
+                // Id, until Dispose stops watching it.
+                _sessionProcess.Exited += SessionProcessExited;
             }
             catch (Exception ex)
             {
@@ -120,10 +121,13 @@ namespace Galtarix.Server.Scheduler.Partitions
 
                 if (haveBeenSignaled) continue;
 
-                // On a timeout the counter is lowered here, because MarkTaskAsDone did not do it.
+                // On a timeout the counter is lowered here, unless a MarkTaskAsDone came after the
+                // timeout: it lowered the counter already, and its signal is taken and its task read.
                 _mutex.WaitOne();
-                _threadSleepCounter--;
+                bool signaledAfterTimeout = _semaphore.WaitOne(0);
+                if (!signaledAfterTimeout) _threadSleepCounter--;
                 _mutex.ReleaseMutex();
+                if (signaledAfterTimeout) continue;
 
                 // A timeout returns a made-up task with ErrorCode Timeout, not null, so callers
                 // can tell it apart from a drained session.
@@ -175,6 +179,8 @@ namespace Galtarix.Server.Scheduler.Partitions
             {
                 if (disposing)
                 {
+                    _sessionProcess.Exited -= SessionProcessExited;
+                    _sessionProcess.Dispose();
                     _semaphore.Dispose();
                     _mutex.Dispose();
                 }

@@ -95,14 +95,14 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
                 return false;
             }
 
-            // Either side having null counters throws here, because RecognitionProcessCounters can
-            // be set to null.
-            if (conf1.RecognitionProcessCounters.Count != conf2.RecognitionProcessCounters.Count)
+            // Null counters count as none, as in ExtractionProcessCount, since RecognitionProcessCounters
+            // can be set to null.
+            if (conf1.ExtractionProcessCount != conf2.ExtractionProcessCount)
             {
                 return false;
             }
 
-            for (int i = 0; i < conf1.RecognitionProcessCounters.Count; i++)
+            for (int i = 0; i < conf1.ExtractionProcessCount; i++)
             {
                 if (conf1.RecognitionProcessCounters[i] != conf2.RecognitionProcessCounters[i])
                 {

@@ -517,9 +517,8 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
 
                 if (task != null)
                 {
-                    // Only a task that arrives already marked done counts towards the restart
-                    // limit; other tasks do not.
-                    if (task.TaskState == eTask.eTaskDone)
+                    // Every task still to be done counts towards the restart limit.
+                    if (task.TaskState != eTask.eTaskDone)
                     {
                         _restartCounter++;
                     }
@@ -529,16 +528,20 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
 
                         result = DoTask(psc, task.EmptyActivationCodes);
 
-                        if (psc.TaskState == eTask.eTaskDone)
+                        // The result tells whether the task was done; psc is only the copy that was
+                        // sent. The counters change under the mutex that ResetTimerAndValues takes.
+                        if (result.TaskState == eTask.eTaskDone)
                         {
+                            _performanceTimerMutex.WaitOne();
                             // Document counts are split by ServerInstance 0 and 1. Any other
                             // instance value is counted only in pages.
-                            if (psc.ServerInstance == 0)
+                            if (result.ServerInstance == 0)
                                 _docCounterInst1++;
-                            if (psc.ServerInstance == 1)
+                            if (result.ServerInstance == 1)
                                 _docCounterInst2++;
 
-                            _pageCounter += psc.PageCount;
+                            _pageCounter += result.PageCount;
+                            _performanceTimerMutex.ReleaseMutex();
                         }
 
                         if (result.ErrorCode != eReturnCode.eOK)

@@ -170,35 +170,42 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
                 _resourceMutex.WaitOne();
 
                 int difference = 0;
-                if (_run)
+                // The mutex is released in finally, so an exception here does not leave it held.
+                try
                 {
-                    difference = TargetExtractionProcessCount - _resourcePool.Count;
-
-                    if (difference != 0)
+                    if (_run)
                     {
-                        if (difference > 0)
-                        {
-                            _logger.LogResourceManager(LogLevel.LogLevelInfo, string.Format("Start {0} new extraction processes.", difference));
-                            for (int i = 0; i < difference; i++)
-                            {
-                                AddAndStartResource(new ExtractionProcessProxy());
-                            }
-                        }
-                        else if (difference < 0)
-                        {
-                            int count = -difference;
-                            count = Math.Min(count, _available.Count);
+                        difference = TargetExtractionProcessCount - _resourcePool.Count;
 
-                            _logger.LogResourceManager(LogLevel.LogLevelInfo, string.Format("Stop {0} extraction processes.", count.ToString(CultureInfo.InvariantCulture)));
-                            for (int i = 0; i < count; i++)
+                        if (difference != 0)
+                        {
+                            if (difference > 0)
                             {
-                                var resource = _resourcePool[_available[0]];
-                                StopAndRemoveResource(resource);
+                                _logger.LogResourceManager(LogLevel.LogLevelInfo, string.Format("Start {0} new extraction processes.", difference));
+                                for (int i = 0; i < difference; i++)
+                                {
+                                    AddAndStartResource(new ExtractionProcessProxy());
+                                }
+                            }
+                            else if (difference < 0)
+                            {
+                                int count = -difference;
+                                count = Math.Min(count, _available.Count);
+
+                                _logger.LogResourceManager(LogLevel.LogLevelInfo, string.Format("Stop {0} extraction processes.", count.ToString(CultureInfo.InvariantCulture)));
+                                for (int i = 0; i < count; i++)
+                                {
+                                    var resource = _resourcePool[_available[0]];
+                                    StopAndRemoveResource(resource);
+                                }
                             }
                         }
                     }
                 }
-                _resourceMutex.ReleaseMutex();
+                finally
+                {
+                    _resourceMutex.ReleaseMutex();
+                }
 
                 // The handlers run after the mutex is released, so a partition reacting by calling
                 // FetchCPUResources does not wait on this thread.
@@ -232,17 +239,16 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
         }
 
         /// <summary>
-        /// A failure in Stop is logged and skips the removal, so the Id stays in _available and the
-        /// pool.
+        /// The Id leaves _available and the pool before the stop, so a failure in Stop, which is
+        /// logged, cannot keep it there.
         /// </summary>
         private void StopAndRemoveResource(ExtractionProcessProxy resource)
         {
             try
             {
-                resource.Stop(false);
-
                 _available.Remove(resource.Id);
                 _resourcePool.Remove(resource.Id);
+                resource.Stop(false);
                 resource.Dispose();
             }
             catch (Exception ex)
@@ -338,9 +344,9 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
                     extractionProcessPerformanceSum += extractionProcessPerformanceInPagesPerHour;
                     if (active) activeExtractionProcesses++;
                 }
-                // With an empty pool the sum is 0, the double division gives NaN, and that NaN
-                // reaches the utilisation counter as a cast int.
-                utilizationOfExtractionProcess /= extractionProcessPerformanceSum;
+                // An empty pool has a sum of 0 and keeps a utilisation of 0.
+                if (extractionProcessPerformanceSum > 0)
+                    utilizationOfExtractionProcess /= extractionProcessPerformanceSum;
             }
             catch
             {
