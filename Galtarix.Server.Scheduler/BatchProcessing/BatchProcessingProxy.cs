@@ -23,10 +23,10 @@ namespace Galtarix.Server.Scheduler.BatchProcessing
     /// The Global prefix puts the named event in the machine-wide namespace, so the child process
     /// can open it even from another session.
     /// </summary>
-    private const string MUTEX_NAME_TEMPLATE = @"Global\Scheduler-Batch-Processing-Process-{0}";
+    private const string EVENT_NAME_TEMPLATE = @"Global\Scheduler-Batch-Processing-Process-{0}";
     #endregion
 
-    #region Private Memebers
+    #region Private Members
     private readonly int _id;
     private readonly BatchProcessingManager _batchProcessingManager;
     private readonly SchedulerLogger _logger;
@@ -61,18 +61,16 @@ namespace Galtarix.Server.Scheduler.BatchProcessing
 
     #region Constructors
     /// <summary>Initializes a new instance of the <see cref="BatchProcessingProxy"/> class.</summary>
-    /// <param name="batchProcManger">The owner <see cref="BatchProcessingManager"/>.</param>
-    public BatchProcessingProxy(BatchProcessingManager batchProcManger)
+    /// <param name="batchProcessingManager">The owner <see cref="BatchProcessingManager"/>.</param>
+    public BatchProcessingProxy(BatchProcessingManager batchProcessingManager)
     {
       // True until Run starts the worker thread, so the batch loop cannot run before startup is
       // complete.
       _stopBatchProcessingProxy = true;
       _logger = SchedulerLogger.GetInstance();
 
-      int id = GetNextId();
-
-      _id = id;
-      _batchProcessingManager = batchProcManger;
+      _id = GetNextId();
+      _batchProcessingManager = batchProcessingManager;
       // Zero or less turns off the periodic restart after N batches (see BatchLoop).
       _regRestartBatchesLimit = Configuration.Instance.RegistryKeyMailroomProcessRestartCounter;
       _regRetryOnErrorLimit = Configuration.Instance.RegistryKeyMailroomProcessRetryOnError;
@@ -110,39 +108,39 @@ namespace Galtarix.Server.Scheduler.BatchProcessing
       {
         Guid pipeNameGuid = Guid.NewGuid();
         string pipeName = string.Format(CultureInfo.InvariantCulture, PIPE_NAME_TEMPLATE, pipeNameGuid);
-        string mutexName = string.Format(CultureInfo.InvariantCulture, MUTEX_NAME_TEMPLATE, pipeNameGuid.ToString("N"));
+        string eventName = string.Format(CultureInfo.InvariantCulture, EVENT_NAME_TEMPLATE, pipeNameGuid.ToString("N"));
 
         _logger.LogBatchProcessingProxy(LogLevel.Info, _id, string.Format("Starting process {0} ...", pipeName));
 
-        using (EventWaitHandle ewh = CreateBatchProcessingProcessEventHandle(mutexName))
+        using (EventWaitHandle ewh = CreateBatchProcessingProcessEventHandle(eventName))
         {
           // On a restart the previous, stopped child's handle is released before it is replaced.
           _process?.Dispose();
           _process = CreateProcess(
             BatchProcessingProcessPath,
-            pipeName, mutexName);
+            pipeName, eventName);
 
           // The child process signals the named event once its pipe host is ready. The wait allows
           // up to 300 seconds before startup counts as failed.
           if (!ewh.WaitOne(TimeSpan.FromSeconds(300)))
           {
             // Check if process is alive.
-            string s = string.Format(CultureInfo.InvariantCulture, "Failed to start service hosting process ({0}). The process exited on start (or crashed).", _process.Id);
+            string message = string.Format(CultureInfo.InvariantCulture, "Failed to start service hosting process ({0}). The process exited on start (or crashed).", _process.Id);
             try
             {
               // A zero timeout only checks whether the child has already exited; it does not wait.
               if (_process.WaitForExit(0))
               {
-                throw new ApplicationException(s);
+                throw new ApplicationException(message);
               }
             }
             catch
             {
               // _process is disposed ...
-              throw new ApplicationException(s);
+              throw new ApplicationException(message);
             }
 
-            // ServiceHostingProcess seem to be ok. However, event named 'mutexName' was not set. We will interpret this
+            // ServiceHostingProcess seem to be ok. However, event named 'eventName' was not set. We will interpret this
             // situation as failure to initialize service hosting process.
             throw new ApplicationException(string.Format(CultureInfo.InvariantCulture, "Failed to start service hosting process ({0}). Initialization waiting time is exceeded.", _process.Id));
           }
@@ -151,12 +149,12 @@ namespace Galtarix.Server.Scheduler.BatchProcessing
 
         // A 24-hour send timeout allows long blocking calls such as WaitForBatchCompletion over
         // the pipe.
-        var b = new NetNamedPipeBinding
+        var binding = new NetNamedPipeBinding
         {
           SendTimeout = new TimeSpan(24, 0, 0)
         };
 
-        _factory = new ChannelFactory<IBatchProcessingProcess>(b, new EndpointAddress(pipeName));
+        _factory = new ChannelFactory<IBatchProcessingProcess>(binding, new EndpointAddress(pipeName));
         _batchProcessingProcess = _factory.CreateChannel();
 
         InitProcess();
@@ -187,7 +185,7 @@ namespace Galtarix.Server.Scheduler.BatchProcessing
       }
     }
 
-    private static EventWaitHandle CreateBatchProcessingProcessEventHandle(string mutexName)
+    private static EventWaitHandle CreateBatchProcessingProcessEventHandle(string eventName)
     {
       // Grants Everyone the right to set and wait on the event, so the child can signal it
       // whatever account it runs under.
@@ -201,14 +199,14 @@ namespace Galtarix.Server.Scheduler.BatchProcessing
       bool createdNew;
       // Manual reset keeps the event set once signalled, so a signal sent before WaitOne starts is
       // not lost.
-      return new EventWaitHandle(false, EventResetMode.ManualReset, mutexName, out createdNew, ewSecurity);
+      return new EventWaitHandle(false, EventResetMode.ManualReset, eventName, out createdNew, ewSecurity);
     }
 
-    private static Process CreateProcess(string fileName, string pipeName, string mutexName)
+    private static Process CreateProcess(string fileName, string pipeName, string eventName)
     {
       // The child receives the pipe address and the event name as two arguments separated by a
       // space, so neither may contain spaces; a GUID-based name never does.
-      string arguments = string.Format("{0} {1}", pipeName, mutexName);
+      string arguments = string.Format("{0} {1}", pipeName, eventName);
       var process = new Process
       {
         StartInfo = { FileName = fileName, Arguments = arguments },
@@ -284,9 +282,9 @@ namespace Galtarix.Server.Scheduler.BatchProcessing
             _factory.Abort();
           }
         }
-        catch (Exception Ex)
+        catch (Exception ex)
         {
-          _logger.LogBatchProcessingProxy(LogLevel.Warning, _id, Ex.Message);
+          _logger.LogBatchProcessingProxy(LogLevel.Warning, _id, ex.Message);
         }
       }
 

@@ -18,7 +18,7 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
     public class ExtractionProcessProxy : IDisposable
     {
         private const string PIPE_NAME_TEMPLATE = @"net.pipe://localhost/Scheduler-{0}";
-        private const string MUTEX_NAME_TEMPLATE = @"Global\Scheduler-Extraction-Process-{0}";
+        private const string EVENT_NAME_TEMPLATE = @"Global\Scheduler-Extraction-Process-{0}";
 
         #region Members
 
@@ -68,9 +68,7 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
         {
             _logger = SchedulerLogger.GetInstance();
 
-            int id = GetUniqueId();
-
-            _id = id;
+            _id = GetUniqueId();
             _performanceTimerMutex = new Mutex();
             _extractionTimeout = Configuration.Instance.RegistryKeyExtractionProcessTimeout;
             _restartCounterLimit = Configuration.Instance.RegistryKeyExtractionProcessRestartCounter;
@@ -191,16 +189,16 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
                 string pipeName = String.Format(CultureInfo.InvariantCulture, PIPE_NAME_TEMPLATE, guid);
                 // The "N" format gives the GUID without hyphens, so the event name is unique per
                 // start and matches the argument passed to the worker.
-                string mutexName = String.Format(CultureInfo.InvariantCulture, MUTEX_NAME_TEMPLATE, guid.ToString("N"));
+                string eventName = String.Format(CultureInfo.InvariantCulture, EVENT_NAME_TEMPLATE, guid.ToString("N"));
 
                 _logger.LogExtractionProxy(LogLevel.LogLevelImportant, _id, string.Format("Starting process {0} ...", pipeName));
 
                 // The event must exist before the worker starts, so that the signal it sets cannot
                 // be missed. The handle is disposed once the wait is over, because only start-up
                 // uses it.
-                using (EventWaitHandle extractionProcessEventHandle = CreateExtractionProcessEventHandle(mutexName))
+                using (EventWaitHandle extractionProcessEventHandle = CreateExtractionProcessEventHandle(eventName))
                 {
-                    _process = CreateProcess(ExtractionProcessPath, pipeName, mutexName);
+                    _process = CreateProcess(ExtractionProcessPath, pipeName, eventName);
 
                     // Wait up to 300 seconds for the worker to set the named event, which signals
                     // that it is ready. A timeout means it either exited during start-up or is
@@ -278,7 +276,7 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
             }
         }
 
-        private static EventWaitHandle CreateExtractionProcessEventHandle(string mutexName)
+        private static EventWaitHandle CreateExtractionProcessEventHandle(string eventName)
         {
             // Everyone gets Synchronize and Modify, so the worker can open and set the event even
             // if it runs under another account. The Global\ prefix in the name puts the event in
@@ -286,13 +284,12 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
             var rule = new EventWaitHandleAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), EventWaitHandleRights.Synchronize | EventWaitHandleRights.Modify, AccessControlType.Allow);
             var security = new EventWaitHandleSecurity();
             security.AddAccessRule(rule);
-            var extractionProcessEventHandle = new EventWaitHandle(false, EventResetMode.ManualReset, mutexName, out bool _, security);
-            return extractionProcessEventHandle;
+            return new EventWaitHandle(false, EventResetMode.ManualReset, eventName, out bool _, security);
         }
 
-        static Process CreateProcess(string fileName, string pipeName, string mutexName)
+        static Process CreateProcess(string fileName, string pipeName, string eventName)
         {
-            string arguments = $"{pipeName} {mutexName}";
+            string arguments = $"{pipeName} {eventName}";
             var extractionProcess = new Process
             {
                 StartInfo = { FileName = fileName, Arguments = arguments },
@@ -401,9 +398,7 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
                         _logger.LogExtractionProxy(LogLevel.LogLevelVerbose, _id, $"Waiting for the extraction process '{extractionProcessId}' to be closed for {elapseInSeconds}s");
                     }
 
-                    var closingTime = elapseInSeconds;
-
-                    _logger.LogExtractionProxy(LogLevel.LogLevelVerbose, _id, $"The extraction process '{extractionProcessId}' has been closed within {closingTime}s");
+                    _logger.LogExtractionProxy(LogLevel.LogLevelVerbose, _id, $"The extraction process '{extractionProcessId}' has been closed within {elapseInSeconds}s");
                 }
                 catch (Exception e)
                 {
@@ -422,8 +417,7 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
             {
                 // GetProcessById throws ArgumentException once no process with that id exists,
                 // which is treated as ended. The same id could be reused by an unrelated process.
-                var exited = Process.GetProcessById(processId).HasExited;
-                return !exited;
+                return !Process.GetProcessById(processId).HasExited;
             }
             catch (ArgumentException)
             {
@@ -524,11 +518,11 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
                     }
                     try
                     {
-                        SchedulerTask psc = new SchedulerTask(task);
+                        SchedulerTask taskCopy = new SchedulerTask(task);
 
-                        result = DoTask(psc, task.EmptyActivationCodes);
+                        result = DoTask(taskCopy, task.EmptyActivationCodes);
 
-                        // The result tells whether the task was done; psc is only the copy that was
+                        // The result tells whether the task was done; taskCopy is only the copy that was
                         // sent. The counters change under the mutex that ResetTimerAndValues takes.
                         if (result.TaskState == eTask.eTaskDone)
                         {
