@@ -57,7 +57,7 @@ namespace Galtarix.Server.Scheduler.LoadBalancer
 		private int _usableCpuResources = 1;
 		private int _maxMemoryUsageInMb;
 
-		private const int TIME_BEFORE_TERMINATING_E_PS = 1;
+		private const int TIME_BEFORE_TERMINATING_EPS = 1;
 		private static bool _stopLoadBalancer = false;
 
 		private PartitionManager _partitionManager;
@@ -138,8 +138,8 @@ namespace Galtarix.Server.Scheduler.LoadBalancer
 		/// </summary>
 		public void CalculateTargetConfiguration()
 		{
-			//Extraction Process'es idle for TIME_BEFORE_TERMINATING_E_PS minutes are considered for termination
-			var minTimeBeforeTerminatingEP = new TimeSpan(0, TIME_BEFORE_TERMINATING_E_PS, 0);
+			//Extraction Process'es idle for TIME_BEFORE_TERMINATING_EPS minutes are considered for termination
+			var minTimeBeforeTerminatingEP = new TimeSpan(0, TIME_BEFORE_TERMINATING_EPS, 0);
 
 			// Serialises whole calculation passes. The mutex is released in finally, so an exception
 			// does not leave it held.
@@ -298,9 +298,9 @@ namespace Galtarix.Server.Scheduler.LoadBalancer
 				List<HistoricItem> lHistItems = partition.GetActiveHistoryItems();
 				var histItem = new HistoricItem();
 
-				foreach (HistoricItem histItem1 in lHistItems)
+				foreach (HistoricItem activeItem in lHistItems)
 				{
-					histItem.Append(histItem1);
+					histItem.Append(activeItem);
 				}
 
 				AnalyzeBatchInfo(histItem, info, partition, systemIsIdle);
@@ -381,8 +381,7 @@ namespace Galtarix.Server.Scheduler.LoadBalancer
 		    var newConfigInfo = new PartitionConfigurationInfo();
 			List<PartitionConfigurationInfo> list = partition.PartitionConfigurationInfos;
 
-			CpuResourceConfiguration ppCurrentConfiguration = partition.TargetConfiguration;
-			int currentEpCount = ppCurrentConfiguration.ExtractionProcessCount;
+			int currentEpCount = partition.TargetConfiguration.ExtractionProcessCount;
 
 		    newConfigInfo.TargetEpCount = targetEpCount;
 		    newConfigInfo.CurrentEpCount = currentEpCount;
@@ -399,10 +398,10 @@ namespace Galtarix.Server.Scheduler.LoadBalancer
 			// that starts it by the time to the next entry.
 			for (int i = 1; i < list.Count; i++)
 			{
-                PartitionConfigurationInfo temp = list[i];
-				double diffSeconds = (temp.Time - old.Time).TotalSeconds;
+                PartitionConfigurationInfo current = list[i];
+				double diffSeconds = (current.Time - old.Time).TotalSeconds;
 				diffArea += (Math.Abs(old.CurrentEpCount - old.TargetEpCount) * diffSeconds);
-				old = temp;
+				old = current;
 			}
 
 			int finalEpCount = immediateSwitchRequired ? targetEpCount : CalculateFinalEpCount(diffArea, currentEpCount, targetEpCount);
@@ -500,14 +499,14 @@ namespace Galtarix.Server.Scheduler.LoadBalancer
 			int targetEpCount = 0;
 			int targetEpDiv = 1;
 			int numberOfCpus = 0;
-			int i2 = 1;
+			int step = 1;
 			// Grows the process count four steps for every one step of the per-process divisor,
 			// stopping when count times divisor reaches cpuCount or both cover docCount and the
 			// page groups. Example: 8 CPUs, 3 docs, 3 groups: count 3, divisor 2 -> 6, then 3 ->
 			// 9, returns 3.
 			while ((numberOfCpus < cpuCount) && (!((targetEpCount >= docCount) && (targetEpDiv >= averagePageGroups))))
 			{
-				if (i2 <= 4)
+				if (step <= 4)
 				{
 					if (targetEpCount < docCount)
 					{
@@ -520,10 +519,10 @@ namespace Galtarix.Server.Scheduler.LoadBalancer
 					{
 						targetEpDiv++;
 					}
-					i2 = 0;
+					step = 0;
 				}
 				numberOfCpus = targetEpCount * targetEpDiv;
-				i2++;
+				step++;
 			}
 			return targetEpCount;
 		}
@@ -585,23 +584,23 @@ namespace Galtarix.Server.Scheduler.LoadBalancer
 
 				foreach (CpuResourceConfiguration info in partitionInfo)
 				{
-					double fraction = (double)info.SessionCount / (double)totalSessionCount;
+					double fraction = (double)info.SessionCount / totalSessionCount;
 					double intermediate = (usableCpuResources * fraction);
 					// Floor of the proportional share; a partition with sessions but a share under
 					// one CPU still gets 1. Example: 8 usable CPUs, sessions 5/2/1 -> 5, 2, 1 with
 					// remainders 0, 0, 0.
-					int CpusForPartition = (int)Math.Floor(intermediate);
+					int cpusForPartition = (int)Math.Floor(intermediate);
 					double temporaryRemainder = 0;
-					if (CpusForPartition > 0)
+					if (cpusForPartition > 0)
 					{
-						temporaryRemainder = intermediate - CpusForPartition;
+						temporaryRemainder = intermediate - cpusForPartition;
 					}
 					else
 					{
-						CpusForPartition = info.SessionCount > 0 ? 1 : 0;
+						cpusForPartition = info.SessionCount > 0 ? 1 : 0;
 					}
-					allocatedCpuCount += CpusForPartition;
-					info.TargetCpuCount = CpusForPartition;
+					allocatedCpuCount += cpusForPartition;
+					info.TargetCpuCount = cpusForPartition;
 					info.Remainder = temporaryRemainder;
 				}
 
@@ -669,8 +668,7 @@ namespace Galtarix.Server.Scheduler.LoadBalancer
 				Partition partition = _partitionManager.GetPartitionByName(info.PartitionName);
 				if (partition != null)
 				{
-					CpuResourceConfiguration oConfiguration = partition.TargetConfiguration;
-					targetExtractionProcessCount += oConfiguration.ExtractionProcessCount;
+					targetExtractionProcessCount += partition.TargetConfiguration.ExtractionProcessCount;
 				}
 			}
 
