@@ -131,9 +131,9 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
             // allows 4 partitions, and MaxPartitions 0 allows 4 as well.
             if (targetNow <= 0 || targetNow > _loadBalancer.UsableCpuResources)
                 targetNow = _loadBalancer.UsableCpuResources;
-            var b = _partitions.Count < targetNow;
+            var hasSpace = _partitions.Count < targetNow;
             _consumerMutex.ReleaseMutex();
-            return b;
+            return hasSpace;
         }
 
         /// <summary>
@@ -311,7 +311,7 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
             int numberOfDocumentsProcessedServer1 = 0;
             int numberOfDocumentsProcessedServer2 = 0;
             double utilizationOfExtractionProcess = 0;
-            int extractionProcessPerformanceSum = 0;
+            int ocrCountSum = 0;
             int activeExtractionProcesses = 0;
 
             _resourceMutex.WaitOne();
@@ -322,31 +322,31 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
                     int numberOfDocsProcessedServer1;
                     int numberOfDocsProcessedServer2;
                     int numberOfPagesProc;
-                    double utilizationInPercent;
-                    int extractionProcessPerformanceInPagesPerHour;
+                    double utilization;
+                    int ocrCount;
                     bool active;
                     kvp.Value.ResetTimerAndValues(out numberOfDocsProcessedServer1,
                                                   out numberOfDocsProcessedServer2,
                                                   out numberOfPagesProc,
-                                                  out utilizationInPercent,
-                                                  out extractionProcessPerformanceInPagesPerHour,
+                                                  out utilization,
+                                                  out ocrCount,
                                                   out active);
-                    // A rate of 0 is counted as 1 so an idle process still takes part in the
-                    // weighted average and the divisor cannot be zero.
-                    if (extractionProcessPerformanceInPagesPerHour == 0)
-                        extractionProcessPerformanceInPagesPerHour = 1;
+                    // A count of 0 stands for one CPU and is counted as 1, so the process still
+                    // takes part in the weighted average.
+                    if (ocrCount == 0)
+                        ocrCount = 1;
                     numberOfDocumentsProcessedServer1 += numberOfDocsProcessedServer1;
                     numberOfDocumentsProcessedServer2 += numberOfDocsProcessedServer2;
                     numberOfPagesProcessed += numberOfPagesProc;
-                    // Utilisation is weighted by throughput. Example: 50% at 100 pages/h and 100%
-                    // at 300 pages/h gives (50*100+100*300)/400 = 87.5.
-                    utilizationOfExtractionProcess += (utilizationInPercent * extractionProcessPerformanceInPagesPerHour);
-                    extractionProcessPerformanceSum += extractionProcessPerformanceInPagesPerHour;
+                    // Utilisation is weighted by the number of recognition processes. Example: 0.5
+                    // with 1 and 1.0 with 3 gives (0.5*1+1.0*3)/4 = 0.875.
+                    utilizationOfExtractionProcess += (utilization * ocrCount);
+                    ocrCountSum += ocrCount;
                     if (active) activeExtractionProcesses++;
                 }
                 // An empty pool has a sum of 0 and keeps a utilisation of 0.
-                if (extractionProcessPerformanceSum > 0)
-                    utilizationOfExtractionProcess /= extractionProcessPerformanceSum;
+                if (ocrCountSum > 0)
+                    utilizationOfExtractionProcess /= ocrCountSum;
             }
             catch
             {
@@ -363,14 +363,14 @@ namespace Galtarix.Server.Scheduler.ResourceHandling
                 SchedulerHelperClass.FloatAvgNumberOfDocuments.InsertItem(numberOfDocumentsProcessedServer1 + numberOfDocumentsProcessedServer2);
                 SchedulerHelperClass.FloatAvgNumberOfDocumentsServer1.InsertItem(numberOfDocumentsProcessedServer1);
                 SchedulerHelperClass.FloatAvgNumberOfDocumentsServer2.InsertItem(numberOfDocumentsProcessedServer2);
-                double foo = SchedulerHelperClass.FloatAvgNumberOfPages.GetFloatingAverageCounterPerHour();
-                SchedulerHelperClass.AvgNumberOfPagesProcessed.RawValue = Convert.ToInt32(Math.Round(foo));
-                foo = SchedulerHelperClass.FloatAvgNumberOfDocuments.GetFloatingAverageCounterPerHour();
-                SchedulerHelperClass.AvgNumberOfDocumentsProcessed.RawValue = Convert.ToInt32(Math.Round(foo));
-                foo = SchedulerHelperClass.FloatAvgNumberOfDocumentsServer1.GetFloatingAverageCounterPerHour();
-                SchedulerHelperClass.AvgNumberOfDocumentsProcessedServer1.RawValue = Convert.ToInt32(Math.Round(foo));
-                foo = SchedulerHelperClass.FloatAvgNumberOfDocumentsServer2.GetFloatingAverageCounterPerHour();
-                SchedulerHelperClass.AvgNumberOfDocumentsProcessedServer2.RawValue = Convert.ToInt32(Math.Round(foo));
+                double average = SchedulerHelperClass.FloatAvgNumberOfPages.GetFloatingAverageCounterPerHour();
+                SchedulerHelperClass.AvgNumberOfPagesProcessed.RawValue = Convert.ToInt32(Math.Round(average));
+                average = SchedulerHelperClass.FloatAvgNumberOfDocuments.GetFloatingAverageCounterPerHour();
+                SchedulerHelperClass.AvgNumberOfDocumentsProcessed.RawValue = Convert.ToInt32(Math.Round(average));
+                average = SchedulerHelperClass.FloatAvgNumberOfDocumentsServer1.GetFloatingAverageCounterPerHour();
+                SchedulerHelperClass.AvgNumberOfDocumentsProcessedServer1.RawValue = Convert.ToInt32(Math.Round(average));
+                average = SchedulerHelperClass.FloatAvgNumberOfDocumentsServer2.GetFloatingAverageCounterPerHour();
+                SchedulerHelperClass.AvgNumberOfDocumentsProcessedServer2.RawValue = Convert.ToInt32(Math.Round(average));
                 SchedulerHelperClass.UtilizationOfExtractionProcessInPercent.RawValue = (int)(utilizationOfExtractionProcess * 100);
                 SchedulerHelperClass.NumberOfActiveExtractionProcesses.RawValue = activeExtractionProcesses;
             }
