@@ -68,11 +68,11 @@ namespace Galtarix.Server.Scheduler
             _logger.LogScheduler(LogLevel.Trace,
                                  "AutoStartBatchProcessing = " + _autoStartBatchProcessingProcesses);
             var loadBalancerWakeUpTimeSpan = new TimeSpan(0, 1, 30);
-            var tmpString = Configuration.Instance.RegistryKeyLoadBalancerWakeUpTimeSpan;
-            if (!string.IsNullOrEmpty(tmpString))
+            var wakeUpTimeSpanSetting = Configuration.Instance.RegistryKeyLoadBalancerWakeUpTimeSpan;
+            if (!string.IsNullOrEmpty(wakeUpTimeSpanSetting))
             {
                 TimeSpan registryKeyTimeSpan;
-                if (!TimeSpan.TryParse(tmpString, out registryKeyTimeSpan))
+                if (!TimeSpan.TryParse(wakeUpTimeSpanSetting, out registryKeyTimeSpan))
                     _logger.LogScheduler(LogLevel.Trace, @"Registry key for LoadBalancerWakeUpTimeSpan can not be parsed!");
                 else
                     loadBalancerWakeUpTimeSpan = registryKeyTimeSpan;
@@ -91,14 +91,14 @@ namespace Galtarix.Server.Scheduler
             // - if Scheduler is in Installation
             //else exception
 
-            var tmp = Configuration.Instance.RegistryKeyExtractionProcessFilePath;
-            if (tmp != null)
+            var extractionProcessPath = Configuration.Instance.RegistryKeyExtractionProcessFilePath;
+            if (extractionProcessPath != null)
             {
                 _logger.LogScheduler(LogLevel.Trace,
-                                     "Found ExtractionProcess.exe in registry. Path = " + tmp);
-                if (File.Exists(tmp))
+                                     "Found ExtractionProcess.exe in registry. Path = " + extractionProcessPath);
+                if (File.Exists(extractionProcessPath))
                 {
-                    ExtractionProcessProxy.ExtractionProcessPath = tmp;
+                    ExtractionProcessProxy.ExtractionProcessPath = extractionProcessPath;
                 }
                 else
                 {

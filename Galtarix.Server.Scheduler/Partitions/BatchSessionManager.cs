@@ -132,8 +132,7 @@ namespace Galtarix.Server.Scheduler.Partitions
                 // A timeout returns a made-up task with ErrorCode Timeout, not null, so callers
                 // can tell it apart from a drained session.
                 var taskItem = new SchedulerTask {ErrorCode = eReturnCode.Timeout};
-                var schedulerTask = new InternalSchedulerTask(taskItem, -1, -1, false, false);
-                return schedulerTask;
+                return new InternalSchedulerTask(taskItem, -1, -1, false, false);
             }
 
             _mutex.ReleaseMutex();

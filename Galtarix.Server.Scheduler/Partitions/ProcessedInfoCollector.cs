@@ -19,16 +19,16 @@ namespace Galtarix.Server.Scheduler.Partitions
             {
                 // An empty history counts as full progress, 1.0.
                 if (_collector.Count == 0) return 1.0;
-                int totlePages = 0;
+                int totalPages = 0;
                 int processed = 0;
                 foreach(ProcessedInfo info in _collector)
                 {
-                    totlePages += info.TotalPageCount;
+                    totalPages += info.TotalPageCount;
                     processed += info.ProcessedPageCount;
                 }
                 // Example: 150 of 200 pages gives 0.75. Zero total pages with processed pages
                 // gives infinity, and zero over zero gives NaN.
-                return processed / (double)totlePages;
+                return processed / (double)totalPages;
             }
         }
 

@@ -162,7 +162,7 @@ namespace Galtarix.Server.Scheduler.Partitions
       _logger.LogTaskManager(LogLevel.Trace, "Begin: Cancel Session with ID: " + sessionId.ToString(CultureInfo.InvariantCulture));
       _mutex.WaitOne();
 
-      List<InternalSchedulerTask> iRetVal = new List<InternalSchedulerTask>();
+      List<InternalSchedulerTask> removedTasks = new List<InternalSchedulerTask>();
 
       try
       {
@@ -181,7 +181,7 @@ namespace Galtarix.Server.Scheduler.Partitions
             }
             else
             {
-              iRetVal.Add(insSchedulerTask);
+              removedTasks.Add(insSchedulerTask);
             }
           }
 
@@ -201,7 +201,7 @@ namespace Galtarix.Server.Scheduler.Partitions
             }
             else
             {
-              iRetVal.Add(insSchedulerTask);
+              removedTasks.Add(insSchedulerTask);
             }
           }
 
@@ -218,7 +218,7 @@ namespace Galtarix.Server.Scheduler.Partitions
         _mutex.ReleaseMutex();
         _logger.LogTaskManager(LogLevel.Trace, "End: Cancel Session with ID: " + sessionId.ToString(CultureInfo.InvariantCulture));
       }
-      return iRetVal;
+      return removedTasks;
     }
 
     /// <summary>Retrieves the next task id.</summary>
@@ -227,7 +227,7 @@ namespace Galtarix.Server.Scheduler.Partitions
     {
       // Atomic, so concurrent callers never get the same ID; after int.MaxValue calls the value
       // wraps to a negative number.
-      return Interlocked.Increment(ref TaskQueue._nextTaskId);
+      return Interlocked.Increment(ref _nextTaskId);
     }
     /// <summary>Retrieves the current number of documents in the queue.</summary>
     /// <returns>The number of documents based on the state of the queue.</returns>
@@ -236,10 +236,10 @@ namespace Galtarix.Server.Scheduler.Partitions
       _mutex.WaitOne();
       // Both counts are read under the mutex, so the sum matches a single moment even while other
       // threads add or remove tasks.
-      int iRetVal = _highQueue.Count;
-      iRetVal += _lowQueue.Count;
+      int count = _highQueue.Count;
+      count += _lowQueue.Count;
       _mutex.ReleaseMutex();
-      return iRetVal;
+      return count;
     }
 
     /// <summary>Checks the validity of a task for the queue.</summary>
