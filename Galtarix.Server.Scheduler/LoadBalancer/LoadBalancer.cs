@@ -320,7 +320,7 @@ namespace Galtarix.Server.Scheduler.LoadBalancer
 					//if the session history is empty, simply let the partition run for a while
 					TimeSpan diffToLastUsage = partition.GetLastUsed();
 					// The whole idle time counts, not only its minute component.
-					if (diffToLastUsage.TotalMinutes < 1)
+					if (diffToLastUsage.TotalMinutes < TIME_BEFORE_TERMINATING_EPS)
 					{
 						info.KeepTargetConfiguration = true;
 					}
